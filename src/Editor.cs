@@ -314,9 +314,10 @@ internal class Editor : Form
 
         Button open = new Button { Text = "Otvoriť CSV", AutoSize = true };
         FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(8) };
+        Bitmap logo = DrawIxletiaLogo();
         PictureBox brand = new PictureBox
         {
-            Image = DrawIxletiaLogo(),
+            Image = logo,
             SizeMode = PictureBoxSizeMode.Zoom,
             Size = new Size(62, 38),
             BackColor = Color.White,
@@ -324,7 +325,7 @@ internal class Editor : Form
             AccessibleName = "ixletia"
         };
         // The logo bitmap is created here, so it is disposed together with the form.
-        Disposed += delegate { brand.Image.Dispose(); };
+        Disposed += delegate { logo.Dispose(); };
         toolbar.Controls.AddRange(new Control[] { brand, open, save, undo, addProduct, addGroup, deleteMarked, recolorMarked,
             new Label { Text = "Hľadať", AutoSize = true, Margin = new Padding(20, 9, 4, 0) }, search });
         search.Width = 155;
