@@ -472,8 +472,9 @@ internal class Editor : Form
                 e.ColumnIndex != csv.ColorIndex || !grid.EndEdit())
                 return;
             // The color menu acts on grid.CurrentCell, so a right click first makes the clicked
-            // cell current.
+            // cell current and then opens the menu at the pointer.
             grid.CurrentCell = grid.Rows[e.RowIndex].Cells[e.ColumnIndex];
+            colorMenu.Show(Cursor.Position);
         };
         Disposed += delegate { colorMenu.Dispose(); parentMenu.Dispose(); };
         grid.CellClick += delegate(object sender, DataGridViewCellEventArgs e)
@@ -959,7 +960,6 @@ internal class Editor : Form
                 if (i == csv.ColorIndex)
                 {
                     column.ToolTipText = "Dvojklikom vyberiete farbu, cez pravé tlačidlo ju kopírujete alebo vkladáte.";
-                    column.ContextMenuStrip = colorMenu;
                 }
             }
             DataGridViewTextBoxColumn parent = new DataGridViewTextBoxColumn
