@@ -839,6 +839,11 @@ internal class Editor : Form
         undoSteps.Pop()();
         undo.Enabled = undoSteps.Count > 0;
         dirty = true;
+        // Undo can take an added row out again or give a marked group back its child, so marks
+        // that no longer apply are dropped, as after an edit.
+        marked.RemoveWhere(item => !csv.Rows.Contains(item) || !CanMark(item));
+        deleteMarked.Enabled = marked.Count > 0;
+        recolorMarked.Enabled = marked.Count > 0 && csv.ColorIndex >= 0;
         RefreshGrid();
     }
     private bool CanMark(List<Field> record)

@@ -105,4 +105,26 @@ public class EditorTests
             menu.Close();
         }
     }
+
+    [Fact]
+    public void UndoThatGivesAMarkedGroupAChildAgainDropsTheMark()
+    {
+        using (Form editor = OpenSample())
+        {
+            DataGridView grid = Get<DataGridView>(editor, "grid");
+            Call(editor, "AddRow", true);
+            grid.EndEdit();
+            DataGridViewRow group = Row(grid, "Nová skupina");
+            const int parent = 7; // parent_id in the sample
+            Row(grid, "Rum").Cells[parent].Value = "3";
+            Row(grid, "Rum").Cells[parent].Value = "";
+            group.Cells[grid.Columns.Count - 1].Value = true;
+            Assert.True(Get<Button>(editor, "deleteMarked").Enabled);
+
+            Call(editor, "UndoLast");
+            Assert.Equal("3", Row(grid, "Rum").Cells[parent].Value);
+            Assert.Empty(Get<IEnumerable>(editor, "marked").Cast<object>());
+            Assert.False(Get<Button>(editor, "deleteMarked").Enabled);
+        }
+    }
 }
