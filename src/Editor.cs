@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 /// <summary>
@@ -613,14 +614,12 @@ internal class Editor : Form
         string directory = Path.GetDirectoryName(source);
         string stem = Path.GetFileNameWithoutExtension(source);
         // All parsed suffixes are part of one filename: tovar_upravene_upravene_2.csv begins at 3.
-        System.Text.RegularExpressions.Match suffix = System.Text.RegularExpressions.Regex.Match(
-            stem, "(?:_upravene(?:_[0-9]+)?)+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        Match suffix = Regex.Match(stem, "(?:_upravene(?:_[0-9]+)?)+$", RegexOptions.IgnoreCase);
         int start = 1;
         if (suffix.Success)
         {
             stem = stem.Substring(0, suffix.Index);
-            System.Text.RegularExpressions.Match count = System.Text.RegularExpressions.Regex.Match(
-                suffix.Value, "_upravene(?:_([0-9]+))?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            Match count = Regex.Match(suffix.Value, "_upravene(?:_([0-9]+))?$", RegexOptions.IgnoreCase);
             int previous;
             // An unnumbered _upravene, an unparsable number or int.MaxValue all start at 2. The
             // MaxValue check keeps previous + 1 from overflowing.
