@@ -102,7 +102,7 @@ internal class Editor : Form
                 f.UndoLast();
                 if (Convert.ToString(f.grid.Rows[0].Cells[colorIndex].Value) != "#FF2196F3")
                     Environment.Exit(15);
-                if (!(f.grid.Columns[f.csv.Type] is DataGridViewTextBoxColumn typeColumn) || Convert.ToString(f.grid.Rows[0].Cells[f.csv.Type].Value) != "2") Environment.Exit(16);
+                if (!(f.grid.Columns[f.csv.Type] is DataGridViewTextBoxColumn) || Convert.ToString(f.grid.Rows[0].Cells[f.csv.Type].Value) != "2") Environment.Exit(16);
                 DataGridViewRow groupedRow = f.grid.Rows[2];
                 DataGridViewCell parentCell = groupedRow.Cells[f.csv.ParentId];
                 f.PopulateParentMenu(parentCell);
@@ -201,7 +201,7 @@ internal class Editor : Form
                 File.WriteAllBytes(args[2], f.csv.Export(f.edits));
                 if (f.grid.Rows.Count != originalRows - 1 || new Csv(args[2]).Rows.Count != originalRows) Environment.Exit(28);
                 f.UndoLast();
-                if (!(f.grid.Rows.Count == originalRows)) Environment.Exit(29);
+                if (f.grid.Rows.Count != originalRows) Environment.Exit(29);
 
                 int originalLogicalRows = f.csv.Rows.Count;
                 if (f.CanMark(f.csv.Rows[1]) || f.CanMark(f.csv.Rows[2])) Environment.Exit(30);
@@ -214,9 +214,9 @@ internal class Editor : Form
                     Environment.Exit(32);
                 f.UndoLast();
                 if (f.csv.Deleted.Contains(addedGroup)) Environment.Exit(33);
-                if (!(f.csv.Rows.Count == originalLogicalRows + 1)) Environment.Exit(17);
+                if (f.csv.Rows.Count != originalLogicalRows + 1) Environment.Exit(17);
                 f.UndoLast();
-                if (!(f.csv.Rows.Count == originalLogicalRows)) Environment.Exit(18);
+                if (f.csv.Rows.Count != originalLogicalRows) Environment.Exit(18);
             }
             string pricePath = args[2] + ".prices.csv";
             try
