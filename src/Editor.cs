@@ -975,17 +975,17 @@ internal class Editor : Form
                 SortMode = DataGridViewColumnSortMode.Programmatic
             };
             grid.Columns.Add(parent);
-            DataGridViewCheckBoxColumn delete = new DataGridViewCheckBoxColumn
+            DataGridViewCheckBoxColumn mark = new DataGridViewCheckBoxColumn
             {
                 HeaderText = "Označiť",
                 Width = 62,
                 SortMode = DataGridViewColumnSortMode.NotSortable
             };
-            grid.Columns.Add(delete);
+            grid.Columns.Add(mark);
             // Places the group label right after the parent ID column and the mark column first.
             // Only the display order changes; Columns indexes stay the same.
             if (csv.ParentId >= 0) parent.DisplayIndex = csv.ParentId + 1;
-            delete.DisplayIndex = 0;
+            mark.DisplayIndex = 0;
         }
         finally { refreshing = false; }
     }
