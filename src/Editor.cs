@@ -1080,10 +1080,10 @@ internal class Editor : Form
             int sortColumn = SortColumn(sort.SelectedIndex);
             if (sortColumn >= 0) rows.Sort(delegate(int left, int right)
             {
-                bool parentName = sort.SelectedIndex == 4;
-                string leftText = parentName ? csv.ParentName(csv.Rows[left], groups, Value) : Value(csv.Rows[left][sortColumn]);
-                string rightText = parentName ? csv.ParentName(csv.Rows[right], groups, Value) : Value(csv.Rows[right][sortColumn]);
-                int result = sort.SelectedIndex == 1 || parentName
+                bool byParentName = sort.SelectedIndex == 4;
+                string leftText = byParentName ? csv.ParentName(csv.Rows[left], groups, Value) : Value(csv.Rows[left][sortColumn]);
+                string rightText = byParentName ? csv.ParentName(csv.Rows[right], groups, Value) : Value(csv.Rows[right][sortColumn]);
+                int result = sort.SelectedIndex == 1 || byParentName
                     ? compare.Compare(leftText, rightText, CompareOptions.IgnoreCase)
                     : CompareItemNumbers(leftText, rightText);
                 // List.Sort is not stable, so equal keys fall back to file order. The tie rule is
