@@ -165,7 +165,7 @@ internal class Editor : Form
                 f.sort.SelectedIndex = 1;
                 if (Convert.ToString(f.grid.Rows[0].Cells[f.csv.Name].Value) != "Alko") Environment.Exit(24);
                 f.sort.SelectedIndex = 3;
-                // "0" << "10" < "2" in Slovak text order, while item_id is truly numeric.
+                // "0" < "10" < "2" in Slovak text order, while item_id is truly numeric.
                 if (Convert.ToString(f.grid.Rows[0].Cells[f.csv.ItemId].Value) != "0" ||
                     CompareItemNumbers("2", "10") >= 0 ||
                     f.csv.Rows[1][f.csv.Name].Value != "Nápoje") Environment.Exit(25);
